@@ -28,6 +28,13 @@ internal static class Program
             return 1;
         }
 
+        if (args.Any(a => a.Equals("--unregister", StringComparison.OrdinalIgnoreCase)))
+        {
+            ProtocolRegistration.Unregister();
+            Console.WriteLine("TorreBex no longer opens dalratra:// and bbclient:// links.");
+            return 0;
+        }
+
         try
         {
             AppLog.Write("Arguments: " + (args.Length == 0 ? "(none)" : string.Join(" || ", args)));
