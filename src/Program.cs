@@ -68,12 +68,12 @@ internal static class Program
         var failures = new List<string>();
         void Check(bool ok, string name) { if (!ok) failures.Add(name); }
 
-        var key = LaunchUrl.Parse(
+        var query = LaunchUrl.Parse(
             "dalratra://place=123&ticket=abc%20d&year=2016&jobId=zzz");
-        Check(key.PlaceId == "123", "query place");
-        Check(key.Ticket == "abc d", "query ticket unescape");
-        Check(key.Year == "2016", "query year");
-        Check(key.JobId == "zzz", "query job");
+        Check(query.PlaceId == "123", "query place");
+        Check(query.Ticket == "abc d", "query ticket unescape");
+        Check(query.Year == "2016", "query year");
+        Check(query.JobId == "zzz", "query job");
 
         var plus = LaunchUrl.Parse("bbclient://55+tok+2018+job");
         Check(plus.PlaceId == "55" && plus.Ticket == "tok"
@@ -114,10 +114,10 @@ internal static class Program
               && queued.Contains("ticket=tok", StringComparison.Ordinal), "local play link");
 
         // Asks with the dev flag on, yet 2016 must still get the regular 2016 client.
-        var spy2016 = ClientCatalog.Select("2016", true);
-        Check(spy2016.DisplayName == "Dalratra 2016 Client" && spy2016.PlayFlag,
+        var dev2016 = ClientCatalog.Select("2016", true);
+        Check(dev2016.DisplayName == "Dalratra 2016 Client" && dev2016.PlayFlag,
             "2016 ignores dev client");
-        Check(spy2016.AppSettings.Contains("http://www.playsite.example/", StringComparison.Ordinal),
+        Check(dev2016.AppSettings.Contains("http://www.playsite.example/", StringComparison.Ordinal),
             "2016 base url");
 
         var stable = ClientCatalog.Select("2020", false);
@@ -125,8 +125,8 @@ internal static class Program
             "https://www.playsite.example/", StringComparison.Ordinal), "2020 profile");
         Check(ClientCatalog.Select("2020", true).ExeName == "DevDalratraPlayerBeta.exe", "dev profile");
 
-        var i2018 = ClientCatalog.Select("2018", false);
-        Check(i2018.ExeName == "DalratraPlayer2018.exe" && !i2018.PlayFlag, "2018 profile");
+        var profile2018 = ClientCatalog.Select("2018", false);
+        Check(profile2018.ExeName == "DalratraPlayer2018.exe" && !profile2018.PlayFlag, "2018 profile");
 
         if (failures.Count > 0)
         {
