@@ -285,7 +285,7 @@ internal static class WineHost
 
         // This is true only once the prefix has a registry. WINEARCH is therefore exported only
         // while the prefix does not exist yet, which is during wineboot creation.
-        var is64Bit = File.Exists(Path.Combine(AppPaths.WinePrefix, "system.reg"));
+        var prefixExists = File.Exists(Path.Combine(AppPaths.WinePrefix, "system.reg"));
         if (OperatingSystem.IsMacOS() && !wine.Flatpak)
         {
             // Run Wine through a login zsh, the way it runs in Terminal.
@@ -301,7 +301,7 @@ internal static class WineHost
             // Homebrew locations come ahead of the inherited PATH so that the login shell finds
             // Homebrew's Wine helpers first.
             command.Append("export PATH=\"/opt/homebrew/bin:/usr/local/bin:$PATH\"; ");
-            if (!is64Bit)
+            if (!prefixExists)
             {
                 command.Append("export WINEARCH=win64; ");
             }
@@ -323,7 +323,7 @@ internal static class WineHost
 
         start.FileName = wineExecutable;
         var leadArguments = wine.LeadArguments.ToList();
-        if (wine.Flatpak && !is64Bit && leadArguments.Count > 0)
+        if (wine.Flatpak && !prefixExists && leadArguments.Count > 0)
         {
             // Flatpak options must come before the application id, which is always the last lead
             // argument. For example, [run, --filesystem=host, --env=…, org.winehq.Wine] becomes
@@ -346,7 +346,7 @@ internal static class WineHost
             start.Environment["WINEPREFIX"] = AppPaths.WinePrefix;
             start.Environment["WINEDEBUG"] = "-all";
             start.Environment["WINEDLLOVERRIDES"] = HeadlessWineOverrides;
-            if (!is64Bit)
+            if (!prefixExists)
             {
                 start.Environment["WINEARCH"] = "win64";
             }
