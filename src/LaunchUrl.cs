@@ -52,23 +52,17 @@ internal readonly record struct LaunchUrl(string PlaceId, string Ticket, string 
                     {
                         placeId = value;
                     }
-                    else
+                    else if (key == "ticket")
                     {
-                        if (key == "ticket")
-                        {
-                            ticket = value;
-                        }
-                        else
-                        {
-                            if (key == "year")
-                            {
-                                year = value;
-                            }
-                            else if (key is "jobid" or "gameid" or "guid")
-                            {
-                                jobId = value;
-                            }
-                        }
+                        ticket = value;
+                    }
+                    else if (key == "year")
+                    {
+                        year = value;
+                    }
+                    else if (key is "jobid" or "gameid" or "guid")
+                    {
+                        jobId = value;
                     }
                 }
             }
