@@ -237,7 +237,7 @@ internal static class MacOpenUrl
         // No scheme filter here, unlike Accept. Every non-blank GURL URL reaches the callback.
         if (!string.IsNullOrWhiteSpace(url))
         {
-            _onUrl?.Invoke(url!);
+            _onUrl?.Invoke(url);
             UrlArrived.TrySetResult(url);
         }
     }
